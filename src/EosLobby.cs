@@ -65,7 +65,7 @@ namespace Epic.OnlineServices.VRage
 
 		public ulong OwnerId { get; private set; }
 		public ConnectionStrategy ConnectionStrategy { get; }
-		public IEnumerable<ulong> MemberList => m_memberPlatformIds;
+		public IEnumerable<ulong> MemberList => m_productIdToPlatformId.Values;
 		public event KickedDelegate OnKicked;
 		public event MyLobbyDataUpdated OnDataReceived;
 		public event MyLobbyChatUpdated OnChatUpdated;
@@ -903,6 +903,13 @@ namespace Epic.OnlineServices.VRage
 					stream.WriteInt64(targetId);
 					stream.WriteByte(channel);
 
+					var data = customData ?? default;
+					stream.WriteBool(data.AuthorName != null);
+					if (data.AuthorName != null)
+					{
+						stream.WriteString(data.AuthorName);
+					}
+
 					stream.WriteInt32(blockedUsers?.Count ?? 0);
 					if (blockedUsers != null)
 					{
@@ -912,26 +919,13 @@ namespace Epic.OnlineServices.VRage
 						}
 					}
 
-					if (customData.HasValue)
+					if (data.SenderId.HasValue)
 					{
-						var data = customData.Value;
-						stream.WriteBool(true);
-						if (data.AuthorName != null)
-						{
-							stream.WriteString(data.AuthorName);
-						}
-						if (data.SenderId.HasValue)
-						{
-							stream.WriteUInt64(data.SenderId.Value);
-						}
-						if (data.TextColor.HasValue)
-						{
-							stream.WriteUInt32(data.TextColor.Value.PackedValue);
-						}
+						stream.WriteUInt64(data.SenderId.Value);
 					}
-					else
+					if (data.TextColor.HasValue)
 					{
-						stream.WriteBool(false);
+						stream.WriteUInt32(data.TextColor.Value.PackedValue);
 					}
 
 					m_network.EOSPeer2Peer.SendChatMessage(stream.DataPointer, stream.BytePosition);
