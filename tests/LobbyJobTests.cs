@@ -66,7 +66,7 @@ public class LobbyJobTests : IDisposable
 		carol.Do("set mode coop", "SetData True");
 		Create(dave, "public", 2);
 		dave.Do("set mode pvp", "SetData True");
-		Thread.Sleep(300);
+		Thread.Sleep(500);
 
 		bob.Do("filter mode coop", "AddLobbyFilter");
 		bob.Do("list", "RequestLobbyList done=True");
@@ -103,7 +103,7 @@ public class LobbyJobTests : IDisposable
 		alice.Do("set level 3", "SetData True");
 		alice.Do("delete level", "DeleteData True");
 		alice.Do("get level", "GetData level=$");
-		Thread.Sleep(300);
+		Thread.Sleep(500);
 
 		var id = FindPublic(bob);
 		bob.Do($"get mode {id}", "GetData mode=coop");
@@ -186,7 +186,7 @@ public class LobbyJobTests : IDisposable
 		var carol = Start(3003, "Carol");
 		carol.Do("invite unknown", "OnInvite returned False");
 		carol.Do($"invite {foreign}", "OnInvite returned False");
-		Thread.Sleep(300);
+		Thread.Sleep(500);
 		Assert.Equal(0, carol.Count("OnJoinLobbyRequested"));
 	}
 }

@@ -68,5 +68,9 @@ sealed class Player : IDisposable
 			return m_lines.Count(line => line.Contains(text));
 	}
 
-	public void Dispose() => m_process.Kill();
+	public void Dispose()
+	{
+		m_process.Kill();
+		m_process.WaitForExit();
+	}
 }
