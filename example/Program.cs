@@ -95,7 +95,7 @@ static class Program
 					default: Console.WriteLine(Help); break;
 				}
 			}
-			catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException || e is ArgumentException || e is NullReferenceException || e is KeyNotFoundException)
+			catch (Exception e)
 			{
 				Print($"cannot do '{line}': {e.Message}");
 			}
