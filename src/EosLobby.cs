@@ -65,7 +65,7 @@ namespace Epic.OnlineServices.VRage
 
 		public ulong OwnerId { get; private set; }
 		public ConnectionStrategy ConnectionStrategy { get; }
-		public IEnumerable<ulong> MemberList => m_productIdToPlatformId.Values;
+		public IEnumerable<ulong> MemberList => m_memberPlatformIds;
 		public event KickedDelegate OnKicked;
 		public event MyLobbyDataUpdated OnDataReceived;
 		public event MyLobbyChatUpdated OnChatUpdated;
@@ -649,6 +649,7 @@ namespace Epic.OnlineServices.VRage
 				});
 
 				RemoveUserMapping(id);
+				m_memberPlatformIds.Remove(platformId);
 				m_members.TryRemove(id, out Member _);
 				UpdatePlatformState();
 			}
@@ -784,6 +785,7 @@ namespace Epic.OnlineServices.VRage
 			{
 				AddUserMapping(info.TargetUserId, newPlatformId);
 				m_members[info.TargetUserId] = new Member(true, (ExternalAccountType)serviceAttrVal.Value.AsInt64);
+				m_memberPlatformIds.Add(newPlatformId);
 				string name = GetMemberAttribute(m_lobbies, m_eosLobbyId, m_userId, info.TargetUserId, "MEMBER_SERVICE_NAME")?.AsUtf8 ?? string.Empty;
 				m_memberNames[newPlatformId] = name;
 				m_network.InvokeOnMainThread(() => {

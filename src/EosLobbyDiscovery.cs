@@ -370,7 +370,7 @@ namespace Epic.OnlineServices.VRage
 						if (copyResult != Result.Success)
 						{
 							Log($"AddPublicLobbies CopySearchResultByIndex failed! Error Code: {copyResult}");
-							handle.Release();
+							handle?.Release();
 						}
 						else
 						{

@@ -1,6 +1,7 @@
 // Stand-in for the game engine's service layer (VRage): the interfaces, delegates, enums and
 // helpers that the lobby layer calls, with only the members that it calls. Not the engine.
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -31,12 +32,15 @@ namespace VRage.Utils
 
 namespace VRage.Collections
 {
-	public class MyConcurrentHashSet<T>
+	public class MyConcurrentHashSet<T> : IEnumerable<T>
 	{
 		private readonly ConcurrentDictionary<T, byte> m_items = new ConcurrentDictionary<T, byte>();
 
 		public void Add(T item) => m_items[item] = 0;
+		public bool Remove(T item) => m_items.TryRemove(item, out _);
 		public void Clear() => m_items.Clear();
+		public IEnumerator<T> GetEnumerator() => m_items.Keys.GetEnumerator();
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 }
 
