@@ -643,7 +643,7 @@ namespace Epic.OnlineServices.VRage
 
 			if (m_productIdToPlatformId.TryGetValue(id, out ulong platformId))
 			{
-				var status = EOSToMCNSCE(info.CurrentStatus);
+				var status = ToChatMemberStateChange(info.CurrentStatus);
 				m_network.InvokeOnMainThread(() => {
 					OnChatUpdated?.Invoke(this, platformId, 0, status, MyLobbyStatusCode.Success);
 				});
@@ -742,7 +742,7 @@ namespace Epic.OnlineServices.VRage
 			return (MyLobbyType)(value ?? (long)MyLobbyType.Invisible);
 		}
 
-		static MyChatMemberStateChangeEnum EOSToMCNSCE(LobbyMemberStatus stat)
+		static MyChatMemberStateChangeEnum ToChatMemberStateChange(LobbyMemberStatus stat)
 		{
 			switch(stat)
 			{
