@@ -320,16 +320,16 @@ namespace Epic.OnlineServices.VRage
 			};
 			m_lobbyModification.AddMemberAttribute(ref attribOptions);
 
-			LobbyModificationAddMemberAttributeOptions jsw_token = new LobbyModificationAddMemberAttributeOptions
+			LobbyModificationAddMemberAttributeOptions jwtToken = new LobbyModificationAddMemberAttributeOptions
 			{
 				Attribute = new AttributeData
 				{
 					Key = "MEMBER_JSW_TOKEN",
-					Value = m_network.Users.JSWToken
+					Value = m_network.Users.JwtToken
 				},
 				Visibility = LobbyAttributeVisibility.Public
 			};
-			m_lobbyModification.AddMemberAttribute(ref jsw_token);
+			m_lobbyModification.AddMemberAttribute(ref jwtToken);
 
 			LobbyModificationAddMemberAttributeOptions serviceKind = new LobbyModificationAddMemberAttributeOptions
 			{

@@ -100,7 +100,7 @@ namespace Epic.OnlineServices.VRage
 					var tokenOptions = new CopyIdTokenOptions { LocalUserId = info.LocalUserId };
 					connect.CopyIdToken(ref tokenOptions, out var token);
 					Users.ProductUserId = info.LocalUserId;
-					Users.JSWToken = token?.JsonWebToken;
+					Users.JwtToken = token?.JsonWebToken;
 				}
 				else
 					Log($"Sign-in failed: {info.ResultCode}", true);

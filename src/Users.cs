@@ -4,6 +4,6 @@ namespace Epic.OnlineServices.VRage
 	internal class Users
 	{
 		public ProductUserId ProductUserId { get; internal set; }
-		public string JSWToken { get; internal set; }
+		public string JwtToken { get; internal set; }
 	}
 }
