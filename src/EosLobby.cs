@@ -384,9 +384,9 @@ namespace Epic.OnlineServices.VRage
 			var lobbyDetailsCopyInfoOptions = new LobbyDetailsCopyInfoOptions { };
 			handle.CopyInfo(ref lobbyDetailsCopyInfoOptions, out var lobbyDetailsInfo);
 			string sessionId = "lobby-eos://" + lobbyDetailsInfo.Value.LobbyOwnerUserId.GetIdString();
-			string sessionNameValue1 = (string)((sessionName is {Data: {Value: { AsUtf8: {} value }}}) ? value : (Utf8String)string.Empty);
+			string sessionNameValue = sessionName is {Data: {Value: { AsUtf8: {} value }}} ? value : string.Empty;
 
-			bool created = m_network.EOSPlatform.CreateOrJoinSession(sessionId, m_lobbyType, m_memberLimit, ref sessionNameValue1);
+			bool created = m_network.EOSPlatform.CreateOrJoinSession(sessionId, m_lobbyType, m_memberLimit, ref sessionNameValue);
 
 			if(created)
 			{
@@ -398,7 +398,7 @@ namespace Epic.OnlineServices.VRage
 						Key = m_network.EOSPlatform.SessionNameAttributeKey,
 						Value = new AttributeDataValue
 						{
-							AsUtf8 = sessionNameValue1
+							AsUtf8 = sessionNameValue
 						}
 					}
 				};
