@@ -231,11 +231,11 @@ namespace Epic.OnlineServices.VRage
 						var platformIdAttr = GetMemberAttribute(lobby, id, "MEMBER_SERVICE_ID");
 						if (platformIdAttr != null && ulong.TryParse((string)platformIdAttr.Value.AsUtf8, out ulong platformId))
 						{
-							if (GetMemberAttribute(lobby, id, "MEMBER_SERVICE_KIND") is AttributeDataValue metadata)
+							if (GetMemberAttribute(lobby, id, "MEMBER_SERVICE_KIND") is AttributeDataValue serviceKindAttr)
 							{
 								AddUserMapping(id, platformId);
 
-								m_members.TryAdd(id, new Member(false, (ExternalAccountType)metadata.AsInt64));
+								m_members.TryAdd(id, new Member(false, (ExternalAccountType)serviceKindAttr.AsInt64));
 								m_memberPlatformIds.Add(platformId);
 								string name = GetMemberAttribute(m_lobbies, m_eosLobbyId, m_userId, id, "MEMBER_SERVICE_NAME")?.AsUtf8 ?? string.Empty;
 								m_memberNames[platformId] = name;
