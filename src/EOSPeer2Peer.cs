@@ -97,7 +97,7 @@ namespace Epic.OnlineServices.VRage
 			if (peer == m_hostProductId)
 				return m_hostOnlineId;
 			var attribute = EosLobby.GetMemberAttribute(m_network.Platform.GetLobbyInterface(), EOSLobbyId, m_network.Users.ProductUserId, peer, "MEMBER_SERVICE_ID");
-			ulong.TryParse((string)attribute?.AsUtf8, out ulong onlineId);
+			ulong.TryParse(attribute?.AsUtf8, out ulong onlineId);
 			return onlineId;
 		}
 

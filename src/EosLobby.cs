@@ -229,7 +229,7 @@ namespace Epic.OnlineServices.VRage
 					if (id != localUserId)
 					{
 						var platformIdAttr = GetMemberAttribute(lobby, id, "MEMBER_SERVICE_ID");
-						if (platformIdAttr != null && ulong.TryParse((string)platformIdAttr.Value.AsUtf8, out ulong platformId))
+						if (platformIdAttr != null && ulong.TryParse(platformIdAttr.Value.AsUtf8, out ulong platformId))
 						{
 							if (GetMemberAttribute(lobby, id, "MEMBER_SERVICE_KIND") is AttributeDataValue serviceKindAttr)
 							{
@@ -263,7 +263,7 @@ namespace Epic.OnlineServices.VRage
 						MyLog.Default.WriteLineAndConsole($"ERROR GetMemberAttribute failed for owner's KEY_MEMBER_SERVICE_ID m_eosLobbyId={m_eosLobbyId} m_userId={m_userId} m_ownerProductId={m_ownerProductId}");
 						return false;
 					}
-					OwnerId = ulong.Parse((string)platformOwnerAttr.Value.AsUtf8);
+					OwnerId = ulong.Parse(platformOwnerAttr.Value.AsUtf8);
 				}
 
 				m_network.EOSPeer2Peer.SetHost(m_ownerProductId, OwnerId);
@@ -375,7 +375,7 @@ namespace Epic.OnlineServices.VRage
 				handle.CopyMemberAttributeByKey(ref lobbyDetailsCopyMemberAttributeByKeyOptions, out sessionName);
 				if (sessionName.HasValue)
 				{
-					if (!string.IsNullOrEmpty((string)sessionName.Value.Data.Value.Value.AsUtf8))
+					if (!string.IsNullOrEmpty(sessionName.Value.Data.Value.Value.AsUtf8))
 					{
 						break;
 					}
@@ -781,7 +781,7 @@ namespace Epic.OnlineServices.VRage
 			if (serviceAttrVal == null)
 				return;
 
-			if (ulong.TryParse((string)platformIdAttrVal.Value.AsUtf8, out ulong newPlatformId))
+			if (ulong.TryParse(platformIdAttrVal.Value.AsUtf8, out ulong newPlatformId))
 			{
 				AddUserMapping(info.TargetUserId, newPlatformId);
 				m_members[info.TargetUserId] = new Member(true, (ExternalAccountType)serviceAttrVal.Value.AsInt64);

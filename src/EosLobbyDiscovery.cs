@@ -184,7 +184,7 @@ namespace Epic.OnlineServices.VRage
 			}
 
 			Log("OnLobbyJoined succedded! Finding MyEOSLobby");
-			var lobby = EosLobby.GetByEosId((string)data.LobbyId);
+			var lobby = EosLobby.GetByEosId(data.LobbyId);
 			Log("OnLobbyJoined  Found Lobby? " + (lobby != null).ToString());
 			// The service call can succeed while the local join still fails; in that case the
 			// state goes back to Disconnected and the caller gets ClientIsRejected.
@@ -296,7 +296,7 @@ namespace Epic.OnlineServices.VRage
 
 			// A success result with an empty lobby id is also treated as a failure, because no
 			// details handle can be copied without the id.
-			if (data.ResultCode != Result.Success || string.IsNullOrEmpty((string)data.LobbyId))
+			if (data.ResultCode != Result.Success || string.IsNullOrEmpty(data.LobbyId))
 			{
 				lock (m_network.StateLock)
 				{
@@ -325,7 +325,7 @@ namespace Epic.OnlineServices.VRage
 			// The handle is assigned before Create so the lobby already has its details when it is
 			// set up.
 			lobby.LobbyHandle = outLobbyDetailsHandle;
-			lobby.Create((string)data.LobbyId, m_network.Users.ProductUserId, true, clientData.LobbyType, outDetailsInfo.Value);
+			lobby.Create(data.LobbyId, m_network.Users.ProductUserId, true, clientData.LobbyType, outDetailsInfo.Value);
 
 			m_network.InvokeOnMainThread(() =>
 			{
@@ -391,7 +391,7 @@ namespace Epic.OnlineServices.VRage
 							// released on this path.
 							eosLobby.LobbyHandle = handle;
 							MyLobbyType lobbyType = EosLobby.GetLobbyTypeForLobby(handle);
-							eosLobby.Create((string)outDetailsInfo.Value.LobbyId, m_network.Users.ProductUserId, false, lobbyType, outDetailsInfo.Value);
+							eosLobby.Create(outDetailsInfo.Value.LobbyId, m_network.Users.ProductUserId, false, lobbyType, outDetailsInfo.Value);
 							SetLobbyTags(handle, outDetailsInfo, eosLobby);
 
 							m_foundLobbies.Add(eosLobby);
@@ -548,7 +548,7 @@ namespace Epic.OnlineServices.VRage
 				// Attributes that fail to copy are skipped, not treated as an error.
 				if (result == Result.Success)
 				{
-					attributes.Add(new KeyValuePair<string, string>((string)attribute.Value.Data.Value.Key, (string)attribute.Value.Data.Value.Value.AsUtf8));
+					attributes.Add(new KeyValuePair<string, string>(attribute.Value.Data.Value.Key, attribute.Value.Data.Value.Value.AsUtf8));
 				}
 			}
 
@@ -606,7 +606,7 @@ namespace Epic.OnlineServices.VRage
 					lobby.LobbyHandle = detailsHandle;
 					MyLobbyType lobbyType = EosLobby.GetLobbyTypeForLobby(detailsHandle);
 
-					lobby.Create((string)details.LobbyId, m_network.Users.ProductUserId, false, lobbyType, details);
+					lobby.Create(details.LobbyId, m_network.Users.ProductUserId, false, lobbyType, details);
 					SetLobbyTags(detailsHandle, details, lobby);
 
 					m_network.InvokeOnMainThread(() => OnJoinLobbyRequested(lobby, m_network.Service.OnlineUserId, null));
