@@ -25,7 +25,7 @@ namespace Epic.OnlineServices.VRage
 		/// Created lazily on the network thread and reused across searches, so filters added
 		/// through AddLobbyFilter accumulate on the same handle.
 		/// </summary>
-		private Epic.OnlineServices.Lobby.LobbySearch m_searchHandle;
+		private LobbySearch m_searchHandle;
 
 		/// <summary>
 		/// Read and written only on the network thread; stays true from the start of a search until
@@ -282,7 +282,7 @@ namespace Epic.OnlineServices.VRage
 				LobbyType = type,
 			};
 
-			m_network.RequestWithAuthCheck<Epic.OnlineServices.Lobby.CreateLobbyCallbackInfo>(
+			m_network.RequestWithAuthCheck<CreateLobbyCallbackInfo>(
 				onFinish => lobbies.CreateLobby(ref options, clientData, (ref CreateLobbyCallbackInfo i) => onFinish(i.ResultCode, i)),
 				OnLobbyCreated);
 		}
@@ -356,7 +356,7 @@ namespace Epic.OnlineServices.VRage
 					// Each successful search replaces all earlier results; a failed search leaves
 					// the previous list in place.
 					m_foundLobbies.Clear();
-					var getNumOptions = new Epic.OnlineServices.Lobby.LobbySearchGetSearchResultCountOptions();
+					var getNumOptions = new LobbySearchGetSearchResultCountOptions();
 
 					var results = m_searchHandle.GetSearchResultCount(ref getNumOptions);
 					for (int i = 0; i < results; i++)
