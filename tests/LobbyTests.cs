@@ -5,8 +5,8 @@ using System.Threading;
 using VRage.GameServices;
 using Xunit;
 
-/// <summary>The lobby jobs, each between started example programs: players of one stand-in service.</summary>
-public class LobbyJobTests : IDisposable
+/// <summary>What the lobby layer does for a game, each between started example programs: players of one stand-in service.</summary>
+public class LobbyTests : IDisposable
 {
 	private readonly string m_serviceFolder = Path.Combine(Path.GetTempPath(), "eos-test-" + Guid.NewGuid().ToString("N"));
 	private readonly List<Player> m_players = new List<Player>();
